@@ -23,14 +23,45 @@ namespace Ixvera.IFace.Ssm2i.Tests
             }
         }
 
-        public void PrepareForPowerSaving() { Note("PrepareForPowerSaving"); }
-        public void Wakeup() { Note("Wakeup"); }
-        public void SleepRequested(StateTransitionReason reason) { Note("SleepRequested(" + reason + ")"); }
-        public void SystemPowerStateChanged(SystemPowerStatus powerStatus, StateTransitionReason reason) { Note("SystemPowerStateChanged(" + powerStatus + ", " + reason + ")"); }
-        public void PrepareModuleMode(SystemMode moduleMode) { Note("PrepareModuleMode(" + moduleMode + ")"); }
-        public void SystemModeChanged(SystemMode systemMode) { Note("SystemModeChanged(" + systemMode + ")"); }
-        public void PrepareForShutdown(ShutdownMode mode) { Note("PrepareForShutdown(" + mode + ")"); }
-        public void EnterPowersavingMode() { Note("EnterPowersavingMode"); }
+        public void PrepareForPowerSaving()
+        {
+            Note("PrepareForPowerSaving");
+        }
+
+        public void Wakeup()
+        {
+            Note("Wakeup");
+        }
+
+        public void SleepRequested(StateTransitionReason reason)
+        {
+            Note("SleepRequested(" + reason + ")");
+        }
+
+        public void SystemPowerStateChanged(SystemPowerStatus powerStatus, StateTransitionReason reason)
+        {
+            Note("SystemPowerStateChanged(" + powerStatus + ", " + reason + ")");
+        }
+
+        public void PrepareModuleMode(SystemMode moduleMode)
+        {
+            Note("PrepareModuleMode(" + moduleMode + ")");
+        }
+
+        public void SystemModeChanged(SystemMode systemMode)
+        {
+            Note("SystemModeChanged(" + systemMode + ")");
+        }
+
+        public void PrepareForShutdown(ShutdownMode mode)
+        {
+            Note("PrepareForShutdown(" + mode + ")");
+        }
+
+        public void EnterPowersavingMode()
+        {
+            Note("EnterPowersavingMode");
+        }
 
         private void Note(string call)
         {
