@@ -17,7 +17,7 @@ namespace Ixvera.IFace.Ssm2i
         public PossibleValues() {}
         /// <summary>
         /// Deep copy: the outer and inner lists are new, so changing the copy leaves the original
-        /// alone. A null inner list in orig throws here.
+        /// alone. A null list in orig stays null in the copy.
         /// </summary>
         public PossibleValues(PossibleValues orig)
         {
@@ -30,12 +30,21 @@ namespace Ixvera.IFace.Ssm2i
                     SubKeys.Add(elem);
                 }
             }
+            else
+            {
+                SubKeys = null;
+            }
             if ( orig.Values != null )
             {
                 Values = new List<List<string>>(orig.Values.Count);
 
                 foreach(List<string> elem in orig.Values)
                 {
+                    if ( elem == null )
+                    {
+                        Values.Add(null);
+                        continue;
+                    }
                     List<string> tmp = new List<string>(elem.Count);
                     foreach(string elem2 in elem)
                     {
@@ -43,6 +52,10 @@ namespace Ixvera.IFace.Ssm2i
                     }
                     Values.Add(tmp);
                 }
+            }
+            else
+            {
+                Values = null;
             }
         }
 
@@ -138,8 +151,7 @@ namespace Ixvera.IFace.Ssm2i
         }
 
         /// <summary>
-        /// List.ToString prints the type name and not the elements, so this output shows only
-        /// whether each list is present.
+        /// Prints each list's elements in brackets; a null list is printed as 'none'.
         /// </summary>
         public override string ToString()
         {
@@ -149,7 +161,7 @@ namespace Ixvera.IFace.Ssm2i
             if ( SubKeys != null )
             {
                 strBuilder.Append( "; sub_keys=" );
-                strBuilder.Append( SubKeys.ToString() );
+                strBuilder.Append( "[" + string.Join( ", ", SubKeys ) + "]" );
             }
             else
             {
@@ -159,7 +171,7 @@ namespace Ixvera.IFace.Ssm2i
             if ( Values != null )
             {
                 strBuilder.Append( "; values=" );
-                strBuilder.Append( Values.ToString() );
+                strBuilder.Append( "[" + string.Join( ", ", Values.ConvertAll( elem => elem == null ? "'none'" : "[" + string.Join( ", ", elem ) + "]" ) ) + "]" );
             }
             else
             {

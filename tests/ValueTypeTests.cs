@@ -36,6 +36,9 @@ namespace Ixvera.IFace.Ssm2i.Tests
             Assert.True(nullKeys != new PossibleValues());
             Assert.True(new PossibleValues { Values = new List<List<string>> { null } } == new PossibleValues { Values = new List<List<string>> { null } });
             Assert.True(new PossibleValues { Values = new List<List<string>> { null } } != new PossibleValues { Values = new List<List<string>> { new List<string>() } });
+            PossibleValues nullLists = new PossibleValues { SubKeys = null, Values = new List<List<string>> { null } };
+            Assert.True(new PossibleValues(nullLists) == nullLists);
+            Assert.Null(new PossibleValues(new PossibleValues { Values = null }).Values);
             Assert.True((SettingItem) null == null);
             Assert.True(new SettingItem() != null);
         }
@@ -59,6 +62,7 @@ namespace Ixvera.IFace.Ssm2i.Tests
         {
             Assert.Equal("SettingItem; key=Language; value='none'", new SettingItem { Key = "Language", Value = null }.ToString());
             Assert.Equal("PossibleValues; sub_keys='none'; values='none'", new PossibleValues { SubKeys = null, Values = null }.ToString());
+            Assert.Equal("PossibleValues; sub_keys=[Length, Weight]; values=[[mm, inch], 'none']", new PossibleValues { SubKeys = new List<string> { "Length", "Weight" }, Values = new List<List<string>> { new List<string> { "mm", "inch" }, null } }.ToString());
             Assert.Equal("DateTime; day=24; month=12; year=2026; hour=6; minute=30; second=15", new DateTime { Day = 24, Month = 12, Year = 2026, Hour = 6, Minute = 30, Second = 15 }.ToString());
         }
 
